@@ -23,8 +23,8 @@ namespace xMYCep
             // set up.
             if (args.Length > 0 && args[0].Equals("GENKEY", StringComparison.OrdinalIgnoreCase))
             {
-                var configKey    = CredentialManagerGarnoDex.GenerateGarnoDexKey(32);
-                Console.WriteLine("Key is: " + configKey);
+                var newKey       = CredentialManagerGarnoDex.GenerateGarnoDexKey(32);
+                Console.WriteLine("Key is: " + newKey);
                 return;
             }
             // Any parameter error stops startup before the globals are assigned.
