@@ -91,7 +91,7 @@ namespace xMYCep
                 ReceiveBufferSize = 4 * 1024
             };
 
-            app.UseWebSockets();
+            app.UseWebSockets(webSocketOptions);
 
             app.Use(async (context, next) =>
             {
@@ -258,7 +258,7 @@ namespace xMYCep
                 var ET = DateTime.UtcNow - Resp.ServerTimeStamp;
             }
 
-            return 0;
+            return Resp?.ReqStatus == "OK" ? 0 : -1;
         }   // GetBinaries
 
         public static bool IsVirtualClient(string UniqueIndx)
@@ -362,7 +362,7 @@ namespace xMYCep
                         // Request it from the GARNODEXSrv and save it to the cache
                         // This assume that that MDS has actually transferred the zips to all the ClientApp caches
 
-                        string FileToSend = NorveRa.GARNODEXGlobals.gMasterAppCache + @"\" + req.Module + ".E." + req.Version.ToString() + ".zip";
+                        string FileToSend = Path.Combine(NorveRa.GARNODEXGlobals.gMasterAppCache, req.Module + ".E." + req.Version.ToString() + ".zip");
                         CheckIfNeedToWriteBinarytoCache(req, FileToSend);
 
                         webSocket = QueueClient.wSoc;
@@ -378,7 +378,7 @@ namespace xMYCep
                             // The CausalityID has no meaning in the GARNODEX - it just passes it through
                             // Send task out to client and also create the request in the inflight requests
 
-                            await PackageAndSendRequestToDestinationClient(context, req, resp, webSocket, QueueClient, FileToSend);
+                            resp = await PackageAndSendRequestToDestinationClient(context, req, resp, webSocket, QueueClient, FileToSend);
                             
                             if (QueueClient.RequestsInFlight.TryGetValue(context.TraceIdentifier, out var CRIF) && CRIF.ResponseStarted == false)
                             {
@@ -423,6 +423,12 @@ namespace xMYCep
                             GARNODEXConnsTelUpdateAgg.Numerrnorecinhashtable++;
                             PrepErrorResponse(req, resp, "Error: No record of client in HT", -1011);
                         }
+                    }
+
+                    // Written here unless the worker's own chunks already answered; a socket error always is
+                    if (!context.Response.HasStarted || resp?.wsError != WebSocketError.Success)
+                    {
+                        await context.Response.WriteAsync(JsonConvert.SerializeObject(resp));
                     }
                 } // Try
                 
@@ -712,8 +718,6 @@ namespace xMYCep
                 await webSocket.SendAsync(SegmToSend, WebSocketMessageType.Binary, Eom, CancellationToken.None);
             }
 
-            resp = InFlightContext.Resp;
-
             QueueClient.InFlightReqs--;
 
             try
@@ -755,6 +759,8 @@ namespace xMYCep
             {
                 Log.Error(DateTime.Now.ToString() + " " + TraceIDBackup + " PrepContextSendAndWaitForResponse exception: " + cole.Message);
             }
+
+            resp = InFlightContext.Resp;
 
             return resp;
         }
