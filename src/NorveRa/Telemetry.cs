@@ -105,13 +105,13 @@ namespace NorveRa
         static int NumSendErrors = 0;
 
         /// <summary>
-        /// The increment is atomic, but the value returned is a fresh read. Under concurrent calls
-        /// it can already include later increments.
+        /// Each returns the value its own atomic increment produced, so concurrent callers get
+        /// distinct values.
         /// </summary>
-        public int IncrCalls()      { System.Threading.Interlocked.Increment(ref NumCalls); return NumCalls; }
-        public int IncrOK()         { System.Threading.Interlocked.Increment(ref NumOK); return NumOK; }
-        public int IncrErrors()     { System.Threading.Interlocked.Increment(ref NumErrors); return NumErrors; }
-        public int IncrSendErrors() { System.Threading.Interlocked.Increment(ref NumSendErrors); return NumSendErrors; }
+        public int IncrCalls()      { return System.Threading.Interlocked.Increment(ref NumCalls); }
+        public int IncrOK()         { return System.Threading.Interlocked.Increment(ref NumOK); }
+        public int IncrErrors()     { return System.Threading.Interlocked.Increment(ref NumErrors); }
+        public int IncrSendErrors() { return System.Threading.Interlocked.Increment(ref NumSendErrors); }
 
         public List<string>? Machines { get; set; }
         /// <summary>

@@ -19,14 +19,13 @@ namespace xMYCep
 
         /// <summary>
         /// The input is padded with NULs to 45 characters and its UTF-8 bytes are read as a
-        /// little-endian BigInteger. Characters that take more than one UTF-8 byte make the byte
-        /// count exceed 45.
+        /// little-endian BigInteger. Its UTF-8 bytes, not its characters, may not exceed 45.
         /// </summary>
         public static CustomInt128 StringToCustomInt128(string input)
         {
-            if (input.Length > MaxStringLength)
+            if (System.Text.Encoding.UTF8.GetByteCount(input) > MaxStringLength)
             {
-                throw new ArgumentException($"Input string must not exceed {MaxStringLength} characters.");
+                throw new ArgumentException($"Input string must not exceed {MaxStringLength} UTF-8 bytes.");
             }
             var inBytes = System.Text.Encoding.UTF8.GetBytes(input.PadRight(MaxStringLength, '\0'));
             return new CustomInt128(new BigInteger(inBytes));
