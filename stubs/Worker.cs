@@ -36,12 +36,21 @@ namespace Stubs
                 using var message = new MemoryStream();
                 WebSocketReceiveResult result;
 
-                do
+                try
                 {
-                    result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    message.Write(buffer, 0, result.Count);
+                    do
+                    {
+                        result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                        message.Write(buffer, 0, result.Count);
+                    }
+                    while (!result.EndOfMessage);
                 }
-                while (!result.EndOfMessage);
+                catch (WebSocketException ex)
+                {
+                    // The service drops a worker that the gateway did not accept
+                    Console.WriteLine("Connection lost: " + ex.Message);
+                    break;
+                }
 
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
