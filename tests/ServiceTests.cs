@@ -98,7 +98,9 @@ namespace xMYCep.Tests
             var invoke = service.Invoke(Work("PC5://4444>k", "one", "two"));
             var req = await ServiceFixture.Receive<cExecuteRequest>(crashing);
             await ServiceFixture.Answer(crashing, req, 1, "one", false);
-            await Task.Delay(200);
+            // The alive ping's reply shows that the service has passed the first chunk on
+            await crashing.SendAsync(Encoding.UTF8.GetBytes("PC5://4444>k|Echo|1"), WebSocketMessageType.Text, true, CancellationToken.None);
+            Assert.Equal("1", (await ServiceFixture.Receive<cExecuteRequest>(crashing)).Context);
             crashing.Abort();
             var chunks = await invoke;
             Assert.Equal("one", chunks[0].Output);
@@ -139,7 +141,7 @@ namespace xMYCep.Tests
             using var worker = new Proc("Stubs.dll", service.Folder, "worker", service.Url("/ws").Replace("https", "wss"), "PC7://6666>w", "7");
             Assert.True(await worker.Printed("Alive reply"), worker.Output);
 
-            var job = Work("PC7://6666>w", "a", "b", "c", "d", "e");
+            var job = Work("PC7://6666>w", "a", "b", "c", "d", "e", "f", "g", "h", "i", "j");
             job.CausalityId = "job-1";
             var invoke = service.Invoke(job);
             Assert.True(await worker.Printed("Answer: chunk 1"));
@@ -149,7 +151,7 @@ namespace xMYCep.Tests
             Assert.Contains("Cancel: job-1", worker.Output);
 
             var chunks = await invoke;
-            Assert.InRange(chunks.Count, 2, 4);
+            Assert.InRange(chunks.Count, 2, 9);
             Assert.Equal("Cancelled", chunks[^1].Output);
             Assert.True(chunks[^1].EndOfResponse);
         }
