@@ -85,6 +85,10 @@ namespace xMYCep.Tests
             Assert.Equal(0, simulated.ReturnCode);
             Assert.InRange(double.Parse(simulated.Output), 0, 2);
 
+            var empty = await service.Http.PostAsync(service.Url("/api/GARNODEXInvokeEndPoint"), new StringContent(""));
+            Assert.Equal(GARNODEXGlobals.CLIENTCRASHED, Newtonsoft.Json.JsonConvert.DeserializeObject<cExecuteResponse>(await empty.Content.ReadAsStringAsync()).ReturnCode);
+            Assert.True(await ServiceFixture.Until(async () => (await service.Get("/DumpHT")).Contains("Requests In Flight: 0")));
+
             var unknown = Assert.Single(await service.Invoke(Work("NOPC://1>x", "x")));
             Assert.Equal(GARNODEXGlobals.NORECORDOFCLIENT, unknown.ReturnCode);
 

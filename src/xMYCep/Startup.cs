@@ -351,7 +351,7 @@ namespace xMYCep
                 {
                     string strBody = await new System.IO.StreamReader(context.Request.Body).ReadToEndAsync();
                     reqString = strBody;
-                    req = JsonConvert.DeserializeObject<NorveRa.cExecuteRequest>(reqString);
+                    req = JsonConvert.DeserializeObject<NorveRa.cExecuteRequest>(reqString) ?? req;
 
                     var currentContext = req.Context;
                     WebSocket? webSocket = null;
@@ -380,7 +380,7 @@ namespace xMYCep
 
                             resp = await PackageAndSendRequestToDestinationClient(context, req, resp, webSocket, QueueClient, FileToSend);
                             
-                            if (QueueClient.RequestsInFlight.TryGetValue(context.TraceIdentifier, out var CRIF) && CRIF.ResponseStarted == false)
+                            if (QueueClient.RequestsInFlight.TryRemove(context.TraceIdentifier, out var CRIF) && CRIF.ResponseStarted == false)
                             {
                                 // We are still waiting for this to be set so its timed out
                                 resp = new NorveRa.cExecuteResponse();
@@ -425,8 +425,8 @@ namespace xMYCep
                         }
                     }
 
-                    // Written here unless the worker's own chunks already answered; a socket error always is
-                    if (!context.Response.HasStarted || resp?.wsError != WebSocketError.Success)
+                    // Written here unless the worker's own chunks already answered; a socket error always is, a timed-out wait's missing answer never
+                    if (resp != null && (!context.Response.HasStarted || resp.wsError != WebSocketError.Success))
                     {
                         await context.Response.WriteAsync(JsonConvert.SerializeObject(resp));
                     }
@@ -727,9 +727,10 @@ namespace xMYCep
                 {
                     if (icxt?.SyncWork != null)
                     {
+                        bool check = false;
                         try
                         {
-                            bool check = icxt.SyncWork.WaitOne(600000);
+                            check = icxt.SyncWork.WaitOne(600000);
                         }
                         catch (Exception oErr)
                         {
@@ -737,7 +738,11 @@ namespace xMYCep
                         }
                         finally
                         {
-                            QueueClient.RequestsInFlight.TryRemove(context.TraceIdentifier, out _);
+                            // A wait that ran out leaves the entry for the caller's timeout answer
+                            if (check)
+                            {
+                                QueueClient.RequestsInFlight.TryRemove(context.TraceIdentifier, out _);
+                            }
                         }
                     }
                     else
