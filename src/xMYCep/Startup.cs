@@ -402,7 +402,6 @@ namespace xMYCep
                                 context.Response.ContentLength = Encoding.UTF8.GetByteCount(ConvToB);
                                 context.Response.StatusCode = StatusCodes.Status408RequestTimeout;
                                 await context.Response.WriteAsync(ConvToB);
-                                QueueClient.RequestsInFlight.TryRemove(context.TraceIdentifier, out InFlightContext? CRC);
                             }
                         }
 
