@@ -34,6 +34,9 @@ namespace xMYCep.Tests
             Assert.Equal(7001, port);
             Assert.Equal("localhost:7002,10.0.0.1:7003", connsEP);
 
+            ServiceUtils.ParseRawConfigParamsMYCS(["--GatewayDomain", "api.gw.example.com", "--GatewayPort", "7001", "--ConnsEP", "conns.gw.example.com:7002"], true, out _, out errors, out _, out _);
+            Assert.Empty(errors);
+
             Assert.False(ServiceUtils.ParseRawConfigParamsMYCS(["--minoutput", "--GatewayDomain", "gw", "--GatewayPort", "1", "--ConnsEP", "a:2"], true, out _, out errors, out _, out _));
             Assert.Empty(errors);
 

@@ -23,10 +23,11 @@ namespace xMYCep.Tests
         [Fact]
         public void ParameterError_StopsTheStartBeforeTheHostRuns()
         {
-            using var run = new Proc("xMYCep.dll", AppContext.BaseDirectory, "--GatewayDomain", "localhost", "--GatewayPort", "7001", "--ConnsDomain", "localhost");
+            using var run = new Proc("xMYCep.dll", AppContext.BaseDirectory, "--GatewayDomain", "gw.corp.example", "--GatewayPort", "7001", "--ConnsDomain", "conns.corp.example");
             Assert.True(run.Exited(30));
             Assert.Contains("Parameter errors in Service init:", run.Output);
             Assert.Contains(" • Missing required parameter: --ConnsPort", run.Output);
+            Assert.DoesNotContain("must be a valid IP address or domain name", run.Output);
             Assert.DoesNotContain("Gateway:", run.Output);
         }
     }

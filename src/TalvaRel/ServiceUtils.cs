@@ -136,7 +136,7 @@ namespace TalvaRel
 		{
 			// Inline domain validation
 			bool IsValidDomain(string domain) =>
-				Regex.IsMatch(domain, @"^(?!-)[A-Za-z0-9-]{1,63}(?<!-)(\.[A-Za-z]{2,})?$");
+				Regex.IsMatch(domain, @"^(?!-)[A-Za-z0-9-]{1,63}(?<!-)((\.(?!-)[A-Za-z0-9-]{1,63}(?<!-))*\.[A-Za-z]{2,})?$");
 
 			// Argument initialization
 			parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -259,7 +259,7 @@ namespace TalvaRel
 		{
 			// Inline domain validation
 			bool IsValidDomain(string domain) =>
-				Regex.IsMatch(domain, @"^(?!-)[A-Za-z0-9-]{1,63}(?<!-)(\.[A-Za-z]{2,})?$");
+				Regex.IsMatch(domain, @"^(?!-)[A-Za-z0-9-]{1,63}(?<!-)((\.(?!-)[A-Za-z0-9-]{1,63}(?<!-))*\.[A-Za-z]{2,})?$");
 
 			// Argument initialization
 			parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
