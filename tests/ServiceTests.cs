@@ -39,6 +39,15 @@ namespace xMYCep.Tests
             Assert.Equal(new[] { "one", "two" }, chunks.Select(c => c.Output));
             Assert.Equal(new[] { false, true }, chunks.Select(c => c.EndOfResponse));
             Assert.All(chunks, c => Assert.Equal("c1", c.Context));
+
+            // Two requests of many frames each, sent at once, reach the worker as two whole messages
+            var invokes = new[] { "A", "B" }.Select(p => service.Invoke(new cExecuteRequest { UniqueIndx = "PC1://4321>a", Module = "Echo", InputParms = [new string(p[0], 1000000)], Context = p })).ToList();
+            foreach (var _ in invokes)
+            {
+                var big = await ServiceFixture.Receive<cExecuteRequest>(worker);
+                await ServiceFixture.Answer(worker, big, 1, big.Context, true);
+            }
+            Assert.Equal(new[] { "A", "B" }, (await Task.WhenAll(invokes)).Select(c => Assert.Single(c).Output));
         }
 
         [Fact]

@@ -316,12 +316,25 @@ namespace xMYCep
                     var DataToSend = Encoding.UTF8.GetBytes(Conv);
                     var DataToSegm = new ArraySegment<byte>(DataToSend);
 
-                    await webSocket.SendAsync(
-                                DataToSegm,
-                                WebSocketMessageType.Binary,
-                                true,                                   // Is complete message or continues
-                                CancellationToken.None
-                               );
+                    await QueueClient.SendLock.WaitAsync();
+
+                    try
+                    {
+                        await webSocket.SendAsync(
+                                    DataToSegm,
+                                    WebSocketMessageType.Binary,
+                                    true,                                   // Is complete message or continues
+                                    CancellationToken.None
+                                   );
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error(DateTime.Now.ToString() + " " + uniqueIndx + " CheckAndPingAliveAsync exception: " + e.Message);
+                    }
+                    finally
+                    {
+                        QueueClient.SendLock.Release();
+                    }
                 }
 
                 else
@@ -692,32 +705,40 @@ namespace xMYCep
             int BytesRemaining = SendBuf.Length;
             string TraceIDBackup = context.TraceIdentifier;
 
-            while (BytesRemaining > 0)
+            // One message at a time on the worker's socket, or the frames of two requests interleave
+            await QueueClient.SendLock.WaitAsync();
+
+            try
             {
-                ArraySegment<byte> SegmToSend;
-                int BytesToSend;
-                bool Eom = false;
-
-                if (BytesRemaining >= SENDBUFFERCHUNKSIZE)
+                while (BytesRemaining > 0)
                 {
-                    BytesToSend = SENDBUFFERCHUNKSIZE;
+                    ArraySegment<byte> SegmToSend;
+                    int BytesToSend;
+                    bool Eom = false;
+
+                    if (BytesRemaining >= SENDBUFFERCHUNKSIZE)
+                    {
+                        BytesToSend = SENDBUFFERCHUNKSIZE;
+                    }
+
+                    else
+                    {
+                        BytesToSend = BytesRemaining;
+                        Eom = true;
+                    }
+
+                    SegmToSend = new ArraySegment<byte>(SendBuf, indx, BytesToSend);
+                    indx += BytesToSend;
+                    BytesRemaining -= BytesToSend;
+
+                    // Service handler is notified here
+                    await webSocket.SendAsync(SegmToSend, WebSocketMessageType.Binary, Eom, CancellationToken.None);
                 }
-
-                else
-                {
-                    BytesToSend = BytesRemaining;
-                    Eom = true;
-                }
-
-                SegmToSend = new ArraySegment<byte>(SendBuf, indx, BytesToSend);
-                indx += BytesToSend;
-                BytesRemaining -= BytesToSend;
-
-                // Service handler is notified here
-                await webSocket.SendAsync(SegmToSend, WebSocketMessageType.Binary, Eom, CancellationToken.None);
             }
-
-            QueueClient.InFlightReqs--;
+            finally
+            {
+                QueueClient.SendLock.Release();
+            }
 
             try
             {

@@ -46,7 +46,9 @@ namespace xMYCep
             public ConcurrentDictionary<string, InFlightContext> RequestsInFlight { get; } = new ConcurrentDictionary<string, InFlightContext>();
             public DateTime CreatedTime { get; set; } = DateTime.Now;
             public DateTime LastRequestTime { get; set; }
-            public int InFlightReqs { get; set; }
+            public int InFlightReqs;
+            // Held while one message is sent on wSoc
+            public SemaphoreSlim SendLock { get; } = new SemaphoreSlim(1, 1);
         }
 
         public class InFlightContext
