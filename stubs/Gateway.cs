@@ -27,8 +27,9 @@ namespace Stubs
             app.MapPost("/api/xRequestBinaries", async (HttpRequest request) =>
             {
                 var req = await ReadAsync<xRequestBinaries_S>(request);
-                var file = Path.Combine(binariesFolder, req.AppBinariesNeeded);
-                var found = File.Exists(file);
+                var file = Path.GetFullPath(Path.Combine(binariesFolder, req.AppBinariesNeeded));
+                // Only a file directly in the folder is served
+                var found = Path.GetDirectoryName(file) == Path.TrimEndingDirectorySeparator(Path.GetFullPath(binariesFolder)) && File.Exists(file);
                 Console.WriteLine("Binaries: " + req.AppBinariesNeeded + (found ? " served" : " not found"));
                 return Answer(new xRequestBinaries_R
                 {

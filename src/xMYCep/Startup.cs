@@ -842,10 +842,15 @@ namespace xMYCep
 
             if (req.PopulateBinaries)
             {
+                if (Path.GetDirectoryName(Path.GetFullPath(FileToSend)) != NorveRa.GARNODEXGlobals.gMasterAppCache)
+                {
+                    throw new Exception("Module is not a file name in " + NorveRa.GARNODEXGlobals.gCacheDir);
+                }
+
                 if (System.IO.File.Exists(FileToSend))
                 {
-                    FileStream fileStream = new FileStream(FileToSend, FileMode.Open, FileAccess.Read);
-                    BinaryReader binaryReader = new BinaryReader(fileStream);
+                    using FileStream fileStream = new FileStream(FileToSend, FileMode.Open, FileAccess.Read);
+                    using BinaryReader binaryReader = new BinaryReader(fileStream);
                     var Leng = new FileInfo(FileToSend).Length;
 
                     req.Binaries = binaryReader.ReadBytes((int)Leng);
@@ -872,7 +877,7 @@ namespace xMYCep
                     {
                         req.Binaries = Resp.Binaries;
 
-                        FileStream fileStream = System.IO.File.Create(FileToSend);
+                        using FileStream fileStream = System.IO.File.Create(FileToSend);
                         BinaryWriter writer = new BinaryWriter(fileStream);
                         writer.Write(Resp.Binaries);
 
