@@ -137,10 +137,16 @@ namespace xMYCep
 
                     var start = DateTime.Now;
                     GARNODEXConnsTelUpdateAgg.Numworkrequests++;
-                    await SendWorkToClients(context);
+                    try
+                    {
+                        await SendWorkToClients(context);
+                    }
+                    finally
+                    {
+                        Interlocked.Decrement(ref NumRequestsInFlight);
+                    }
                     var end = DateTime.Now;
 
-                    Interlocked.Decrement(ref NumRequestsInFlight);
                     LastRespTm = end - start;
 
                     if (PeakRespTime < LastRespTm)
@@ -461,9 +467,9 @@ namespace xMYCep
                     resp.UniqueIndx = req.UniqueIndx;
                     resp.Exception = ex.Message;
                     resp.EndOfResponse = true;
-                    if (ex.Source == "System.Net.WebSockets")
+                    if (ex.Source == "System.Net.WebSockets" && ex is WebSocketException wsEx)
                     {
-                        resp.wsError = ((WebSocketException)ex).WebSocketErrorCode;	// This tells the client to close the connection to mac because its borked
+                        resp.wsError = wsEx.WebSocketErrorCode;	// This tells the client to close the connection to mac because its borked
                     }
                     if (ex.Source == "xMYCep")
                     {
@@ -589,9 +595,7 @@ namespace xMYCep
 
         private static async Task<NorveRa.cExecuteResponse> PackageAndSendRequestToDestinationClient(HttpContext context, NorveRa.cExecuteRequest req, NorveRa.cExecuteResponse resp, WebSocket webSocket, xClientInfo QueueClient, string zipFilePath)
         {
-            QueueClient.InFlightReqs++;
-
-            int tempInFlight = QueueClient.InFlightReqs;
+            int tempInFlight = Interlocked.Increment(ref QueueClient.InFlightReqs);
 
             string MachineName = "";
             int Pid = 0;
@@ -785,6 +789,7 @@ namespace xMYCep
                 Log.Error(DateTime.Now.ToString() + " " + TraceIDBackup + " PrepContextSendAndWaitForResponse exception: " + cole.Message);
             }
 
+            Interlocked.Decrement(ref QueueClient.InFlightReqs);
             resp = InFlightContext.Resp;
 
             return resp;
@@ -998,13 +1003,13 @@ namespace xMYCep
             // Send error packets down all the connections in flight on this conn - change them to nonresponding
             // Send websock err back 
 
-            var wE = (WebSocketException)e;
+            var wE = e as WebSocketException;
 
             NorveRa.cExecuteResponse resp = new();
 
             resp.UniqueIndx = UniqueIndx;
             resp.ClientTimeStamp = DateTime.UtcNow;
-            resp.Exception = wE.Message;
+            resp.Exception = e.Message;
             resp.ExecutionPrivateBytes = 0;
             resp.ExecutionTime = new TimeSpan(0);
             resp.ExecutionWorkingSet = 0;
@@ -1013,7 +1018,7 @@ namespace xMYCep
             resp.ServerTimeStamp = DateTime.UtcNow;
             resp.TotalProcessorTime = new TimeSpan(0);
             resp.UserProcessorTime = resp.TotalProcessorTime;
-            resp.wsError = wE.WebSocketErrorCode;
+            resp.wsError = wE?.WebSocketErrorCode ?? WebSocketError.Faulted;
 
 
             ClientWSConnections.TryGetValue(resp.UniqueIndx, out xClientInfo? xClient);
