@@ -21,7 +21,7 @@ namespace xMYCep
 
             // GENKEY prints a fresh 32-length key and exits before any configuration or logging is
             // set up.
-            if (args.Length > 0 && args[0].Equals("GENKEY", StringComparison.OrdinalIgnoreCase))
+            if (args.Length > 0 && args[0].Equals(Constants.GENKEYPARM, StringComparison.OrdinalIgnoreCase))
             {
                 var newKey       = CredentialManagerGarnoDex.GenerateGarnoDexKey(32);
                 Console.WriteLine("Key is: " + newKey);

@@ -168,7 +168,7 @@ namespace xMYCep
 
                     NorveRa.cExecuteRequest c = new NorveRa.cExecuteRequest();
                     NorveRa.cExecuteResponse cresp = new NorveRa.cExecuteResponse();
-                    c.UniqueIndx = "ακυρωθεί";
+                    c.UniqueIndx = TalvaRel.Constants.CANCELLED;
                     c.CausalityId = creq.RequestID;
 
                     WebSocket webSocket = null;
@@ -315,7 +315,7 @@ namespace xMYCep
 
                     var req = new NorveRa.cExecuteRequest();
 
-                    req.UniqueIndx = "βλάκα";
+                    req.UniqueIndx = TalvaRel.Constants.CONNECTIONALIVECODEVERIFICATION;
                     req.Context = num.ToString();
 
                     var Conv = JsonConvert.SerializeObject(req);
@@ -427,7 +427,7 @@ namespace xMYCep
                         else
                         {
                             GARNODEXConnsTelUpdateAgg.Numerrwebsockwentaway++;
-                            PrepErrorResponse(req, resp, "Error: client connection drop", -1010);
+                            PrepErrorResponse(req, resp, "Error: client connection drop", NorveRa.GARNODEXGlobals.CLIENTWENTAWAY);
                         }
                     }
                     else
@@ -439,7 +439,7 @@ namespace xMYCep
                         else
                         {
                             GARNODEXConnsTelUpdateAgg.Numerrnorecinhashtable++;
-                            PrepErrorResponse(req, resp, "Error: No record of client in HT", -1011);
+                            PrepErrorResponse(req, resp, "Error: No record of client in HT", NorveRa.GARNODEXGlobals.NORECORDOFCLIENT);
                         }
                     }
 
@@ -463,7 +463,7 @@ namespace xMYCep
                     resp.UserProcessorTime = resp.ExecutionTime;
                     resp.ExecutionWorkingSet = 0;
                     resp.Output = "Error: Client Crashed.";
-                    resp.ReturnCode = -1012;
+                    resp.ReturnCode = NorveRa.GARNODEXGlobals.CLIENTCRASHED;
                     resp.UniqueIndx = req.UniqueIndx;
                     resp.Exception = ex.Message;
                     resp.EndOfResponse = true;
@@ -530,7 +530,7 @@ namespace xMYCep
             resp.ExecutionWorkingSet = resp.ExecutionPrivateBytes * 5;
 
             resp.Output = ((double)Msec / 1000).ToString("##0.000");
-            resp.ReturnCode = 0;
+            resp.ReturnCode = NorveRa.GARNODEXGlobals.REQUESTSUCCESS;
             resp.ServerTimeStamp = End.ToUniversalTime();
             resp.TotalProcessorTime = resp.ExecutionTime + new TimeSpan(0, 0, 1); // Emulate some double processor action
             resp.GARNODEXConnsTraceId = context.TraceIdentifier;
@@ -1014,7 +1014,7 @@ namespace xMYCep
             resp.ExecutionTime = new TimeSpan(0);
             resp.ExecutionWorkingSet = 0;
             resp.Output = "Error: Client Crashed";
-            resp.ReturnCode = -1012;
+            resp.ReturnCode = NorveRa.GARNODEXGlobals.CLIENTCRASHED;
             resp.ServerTimeStamp = DateTime.UtcNow;
             resp.TotalProcessorTime = new TimeSpan(0);
             resp.UserProcessorTime = resp.TotalProcessorTime;
