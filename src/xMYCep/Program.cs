@@ -17,7 +17,7 @@ namespace xMYCep
     {
         public static void Main(string[] args)
         {
-            var createDbFile = true;
+            var detailedOutput = true;
 
             // GENKEY prints a fresh 32-length key and exits before any configuration or logging is
             // set up.
@@ -28,7 +28,7 @@ namespace xMYCep
                 return;
             }
             // Any parameter error stops startup before the globals are assigned.
-            createDbFile = ServiceUtils.ParseRawConfigParamsMYCC(args, createDbFile, out var outConfig, out var outErrors, out var outGatewayPort, out var outConnsPort);
+            detailedOutput = ServiceUtils.ParseRawConfigParamsMYCC(args, detailedOutput, out var outConfig, out var outErrors, out var outGatewayPort, out var outConnsPort);
 
             if (outErrors.Count > 0)
             {
@@ -60,7 +60,7 @@ namespace xMYCep
             string? configKey = XDocument.Load("web.config").Element("configuration").Element("appSettings").Elements("add").FirstOrDefault(x => x.Attribute("key")?.Value == "ConfigKey")?.Attribute("value")?.Value;
 
             xMYCep.configKey = configKey;
-            xMYCep.Init(createDbFile, configKey);  
+            xMYCep.Init(detailedOutput, configKey);  
 
             // The host is built only after Init, so startup reads globals that are already set.
             CreateHostBuilder(args).Build().Run();

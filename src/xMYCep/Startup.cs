@@ -208,13 +208,13 @@ namespace xMYCep
         private static async Task DumpMastConcurrentDictionary(HttpContext context)
         {
             context.Response.StatusCode = 200;
-            string N = "Requests In Flight: " + NumRequestsInFlight.ToString() + "\n";
+            string DumpText = "Requests In Flight: " + NumRequestsInFlight.ToString() + "\n";
 
-            N += "Peak In Flight: " + PeakInFlight.ToString() + "\n";
-            N += "Last Response Time: " + LastRespTm.ToString() + "\n";
-            N += "Peak Response Time: " + PeakRespTime.ToString() + "\n";
+            DumpText += "Peak In Flight: " + PeakInFlight.ToString() + "\n";
+            DumpText += "Last Response Time: " + LastRespTm.ToString() + "\n";
+            DumpText += "Peak Response Time: " + PeakRespTime.ToString() + "\n";
 
-            N += DateTime.Now.ToString() + "\nRecords: " + ClientWSConnections.Count.ToString() + "\n\n";
+            DumpText += DateTime.Now.ToString() + "\nRecords: " + ClientWSConnections.Count.ToString() + "\n\n";
 
             var items = new List<xClientInfo>();
 
@@ -223,18 +223,18 @@ namespace xMYCep
                 items.Add(kvp.Value);
             }
 
-            foreach (var Dat in items.OrderBy(p => p.UniqueID))
+            foreach (var Client in items.OrderBy(p => p.UniqueID))
             {
-                N += UniqueIDAndPid(Dat.UniqueID).PadRight(25) + " ";
-                N += "REndp" + Dat.RemoteEndpoint + "\t";
-                N += "Req: ";
-                N += Dat.RequestsInFlight.Count.ToString() + "; ";
-                N += "Connected: " + Dat.IsConnected.ToString();
-                N += "; Est: " + Dat.CreatedTime.ToString();
-                N += "; LastReqTime: " + Dat.LastRequestTime.ToString() + "\n";
+                DumpText += UniqueIDAndPid(Client.UniqueID).PadRight(25) + " ";
+                DumpText += "REndp" + Client.RemoteEndpoint + "\t";
+                DumpText += "Req: ";
+                DumpText += Client.RequestsInFlight.Count.ToString() + "; ";
+                DumpText += "Connected: " + Client.IsConnected.ToString();
+                DumpText += "; Est: " + Client.CreatedTime.ToString();
+                DumpText += "; LastReqTime: " + Client.LastRequestTime.ToString() + "\n";
             }
 
-            var DumpBytes = Encoding.UTF8.GetBytes(N);
+            var DumpBytes = Encoding.UTF8.GetBytes(DumpText);
             await context.Response.Body.WriteAsync(DumpBytes, 0, DumpBytes.Length);
 
             return;
@@ -269,10 +269,10 @@ namespace xMYCep
 
         public static bool IsVirtualClient(string UniqueIndx)
         {
-            string Whatever = "";
+            string Machine = "";
             int Pid = -1;
 
-            UniqueIDAndPid(UniqueIndx, ref Whatever, ref Pid);
+            UniqueIDAndPid(UniqueIndx, ref Machine, ref Pid);
 
             if (Pid == 0)
             {
@@ -501,7 +501,7 @@ namespace xMYCep
 
         private static void PrepSimulatedResponseFromVirtualClient(HttpContext context, NorveRa.cExecuteRequest req, NorveRa.cExecuteResponse resp)
         {
-            string Whaever = "";
+            string Machine = "";
             int Pid = -1;
             var Start = DateTime.Now;
 
@@ -509,7 +509,7 @@ namespace xMYCep
             Console.WriteLine("{0} RequestStarted: {2} {1};",
                                          DateTime.Now.ToString("HH:mm:ss"),
                                          context.TraceIdentifier.ToString(),
-                                         UniqueIDAndPid(req.UniqueIndx, ref Whaever, ref Pid).PadRight(22)
+                                         UniqueIDAndPid(req.UniqueIndx, ref Machine, ref Pid).PadRight(22)
                                       );
 
             Console.ResetColor();
@@ -542,7 +542,7 @@ namespace xMYCep
             Console.ForegroundColor = ConsoleColor.DarkGray;
             Console.WriteLine("{0}; ResponseBk: {1} {2}; {3:ss\\.ff}; {4}; {5}",
                                DateTime.Now.ToString("HH:mm:ss"),
-                               UniqueIDAndPid(req.UniqueIndx, ref Whaever, ref Pid).PadRight(22),
+                               UniqueIDAndPid(req.UniqueIndx, ref Machine, ref Pid).PadRight(22),
                                context.TraceIdentifier.ToString(),
                                End - Start,
                                "-1",
@@ -902,7 +902,7 @@ namespace xMYCep
         {
             string UniqueIndx = null;
 
-            int b = 0;
+            int MycID = 0;
 
             try
             {
@@ -915,7 +915,7 @@ namespace xMYCep
                 }
 
                 UniqueIndx = (string)context.Request.Headers["GARNODEXUniqueID"];
-                b = Convert.ToInt32(((string)context.Request.Headers["MYCID"]));
+                MycID = Convert.ToInt32(((string)context.Request.Headers["MYCID"]));
 
                 System.Net.IPAddress IP = context.Connection.RemoteIpAddress;
                 int  port = context.Connection.RemotePort;
@@ -923,7 +923,7 @@ namespace xMYCep
 
                 NorveRa.xValidateID_S xValID = new NorveRa.xValidateID_S();
                 xValID.UniqueID = UniqueIndx;
-                xValID.ID = b;
+                xValID.ID = MycID;
                 xValID.PID = Environment.ProcessId;
                 xValID.RemoteEndpoint = xEP;
 

@@ -69,10 +69,10 @@ namespace xMYCep
                 .CreateLogger();
         }
 
-        public static void Init(bool createDbFile, string? ConfigKey)
+        public static void Init(bool detailedOutput, string? ConfigKey)
         {
-            DetailedOutput = createDbFile;
-            ShowConnectionMessages = createDbFile;
+            DetailedOutput = detailedOutput;
+            ShowConnectionMessages = detailedOutput;
             configKey = ConfigKey;
 
             gMasterAppCache = Path.Combine(Directory.GetCurrentDirectory(), gCacheDir);
