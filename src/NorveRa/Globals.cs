@@ -66,10 +66,7 @@ namespace NorveRa
         //
         // globals needed by GARNODEX
         public static string gGARNODEXGatewayDomain = "";
-        /// <summary>
-        /// For an int, -0 is just 0, so this default is the same as gGARNODEXConnsPort.
-        /// </summary>
-        public static int gGARNODEXGatewayPort = -0;
+        public static int gGARNODEXGatewayPort = 0;
         public static string gGARNODEXConnsDomain = "";
         public static int gGARNODEXConnsPort = 0;
         public static string gGARNODEXConnsEndpoints = "";

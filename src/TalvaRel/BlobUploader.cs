@@ -80,7 +80,7 @@ namespace TalvaRel
 					}
 					else
 					{
-						HandlePutError((new HttpRequestException("Invalid response format.")));
+						HandlePutError(new HttpRequestException("Invalid response format."));
 						return null;
 					}
 				}
@@ -99,8 +99,7 @@ namespace TalvaRel
 
 		private static void HandlePutError(Exception ex)
 		{
-			string sErr = ex.Message;
-			Console.Error.WriteLine("An error occurred: " + sErr);
+			Console.Error.WriteLine("An error occurred: " + ex.Message);
 			Serilog.Log.Error(ex, "BlobUploader: UploadFileToAzureFunctionAsync failed.");
 		}
 

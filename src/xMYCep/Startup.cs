@@ -258,12 +258,6 @@ namespace xMYCep
 
             Resp = JsonConvert.DeserializeObject<NorveRa.xRequestBinaries_R>(PostResult.ResponseData);
 
-            if (Resp != null)
-            {
-                var ST = DateTime.UtcNow - Resp.xCliTimeStamp;
-                var ET = DateTime.UtcNow - Resp.ServerTimeStamp;
-            }
-
             return Resp?.ReqStatus == "OK" ? 0 : -1;
         }   // GetBinaries
 
@@ -368,11 +362,9 @@ namespace xMYCep
             {
                 try
                 {
-                    string strBody = await new System.IO.StreamReader(context.Request.Body).ReadToEndAsync();
-                    reqString = strBody;
+                    reqString = await new System.IO.StreamReader(context.Request.Body).ReadToEndAsync();
                     req = JsonConvert.DeserializeObject<NorveRa.cExecuteRequest>(reqString) ?? req;
 
-                    var currentContext = req.Context;
                     WebSocket? webSocket = null;
 
                     if (ClientWSConnections.TryGetValue(req.UniqueIndx, out xClientInfo? QueueClient))
@@ -508,7 +500,7 @@ namespace xMYCep
             Console.ForegroundColor = ConsoleColor.Green;
             Console.WriteLine("{0} RequestStarted: {2} {1};",
                                          DateTime.Now.ToString("HH:mm:ss"),
-                                         context.TraceIdentifier.ToString(),
+                                         context.TraceIdentifier,
                                          UniqueIDAndPid(req.UniqueIndx, ref Machine, ref Pid).PadRight(22)
                                       );
 
@@ -516,7 +508,7 @@ namespace xMYCep
 
             var randS = new Random();
 
-            var Msec = (int)(((double)2000) * randS.NextDouble());
+            var Msec = (int)(2000 * randS.NextDouble());
             Thread.Sleep(Msec);
 
             var End = DateTime.Now;
@@ -543,7 +535,7 @@ namespace xMYCep
             Console.WriteLine("{0}; ResponseBk: {1} {2}; {3:ss\\.ff}; {4}; {5}",
                                DateTime.Now.ToString("HH:mm:ss"),
                                UniqueIDAndPid(req.UniqueIndx, ref Machine, ref Pid).PadRight(22),
-                               context.TraceIdentifier.ToString(),
+                               context.TraceIdentifier,
                                End - Start,
                                "-1",
                                req.NodeNumRoundtrips.ToString()
@@ -573,7 +565,6 @@ namespace xMYCep
 
         private static string GetFriendlyName(string zipFilePath)
         {
-            string fileName = Path.GetFileName(zipFilePath); // Primarily used to isolate the the thing after the /
             string baseFileName = Path.GetFileName(zipFilePath).Split('.')[0];
 
             return baseFileName;
@@ -612,7 +603,7 @@ namespace xMYCep
 
             Console.WriteLine("{0} RequestStarted: Module:{3}. Client:{2} Id:{1};",
                                      DateTime.Now.ToString("HH:mm:ss"),
-                                     context.TraceIdentifier.ToString(),
+                                     context.TraceIdentifier,
                                      UniqueIDAndPid(QueueClient.UniqueID, ref MachineName, ref Pid).PadRight(10),
                                      ModuleFriendlyName
                                   );
@@ -628,7 +619,7 @@ namespace xMYCep
             Console.WriteLine("{0} RequestEnded:   Module:{5}. Client:{1} Id:{2} Time:{3:ss\\.ff} InFlight:{4}",
                                      DateTime.Now.ToString("HH:mm:ss"),
                                      UniqueIDAndPid(QueueClient.UniqueID, ref MachineName, ref Pid).PadRight(10),
-                                     context.TraceIdentifier.ToString(),
+                                     context.TraceIdentifier,
                                      End - Start,
                                      tempInFlight.ToString(),
                                      ModuleFriendlyName
@@ -780,7 +771,7 @@ namespace xMYCep
                 }
 
             }
-            catch (ObjectDisposedException obdisp)
+            catch (ObjectDisposedException)
             {
                 Log.Error(DateTime.Now.ToString() + " " + TraceIDBackup + " PrepContextSendAndWaitForResponse HttpCOntext Disposed" );
             }
@@ -943,7 +934,7 @@ namespace xMYCep
 
                     if (ClientWSConnections.TryGetValue(UniqueIndx, out var CD) && CD != null)
                     {
-                        ClientWSConnections.TryRemove(UniqueIndx, out var CDR);
+                        ClientWSConnections.TryRemove(UniqueIndx, out _);
 
                         if (DetailedOutput)
                         {
@@ -1062,8 +1053,7 @@ namespace xMYCep
 
                 int Conns = ClientWSConnections.Count;
 
-                Span<string> SS = [resp.UniqueIndx];
-                List<string> DroppedConns=[..SS];
+                List<string> DroppedConns=[resp.UniqueIndx];
 
                 Task.Run(() => ReportDroppedConns(DroppedConns,Conns-DroppedConns.Count));
             }
